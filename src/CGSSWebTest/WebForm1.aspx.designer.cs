@@ -1,6 +1,6 @@
-namespace CGSSWEbTest
+namespace CGSSWebTest
 {
-    public class WebForm1
+    public partial class WebForm1
     {
         protected System.Web.UI.HtmlControls.HtmlForm form1;
 
