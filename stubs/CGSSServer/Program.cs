@@ -3,6 +3,7 @@
 // 用法：mono CGSSServer.exe http://127.0.0.1:8081/ 帳號 密碼
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -36,7 +37,7 @@ namespace CGSSServer
                 if (tmpPath == "token" && tmpRequest.HttpMethod == "POST")
                 {
                     //登入-帳號密碼正確才發金鑰
-                    var tmpForm = HttpUtility.ParseQueryString(tmpBody);
+                    NameValueCollection tmpForm = HttpUtility.ParseQueryString(tmpBody);
                     if (tmpForm["Account"] == args[1] && tmpForm["Password"] == args[2])
                     {
                         tmpToken = Guid.NewGuid().ToString("N");
