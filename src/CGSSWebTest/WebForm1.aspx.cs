@@ -194,6 +194,7 @@ namespace CGSSWebTest
                             }
                             catch (Exception ex)
                             {
+                                throw;
                             }
                         }
                     }

@@ -102,13 +102,14 @@ namespace CGSSWebTest.Tests
         }
 
         [Fact]
-        public void DoTransData_LogDistinctFailureRollsBackLog()
+        public void DoTransData_LogDistinctFailureThrowsAndRollsBackLog()
         {
             Execute("INSERT INTO TransCGSData VALUES (102, 'A06', '甲公司')");
             Execute("ALTER TABLE CGSSLogDistinct ADD CONSTRAINT tmpFail CHECK (CustomID <> 'A06')");
             try
             {
-                new WebForm1().DoTransData(tmpconnectionText);
+                //失敗不可被吞掉
+                Assert.Throws<PostgresException>(() => new WebForm1().DoTransData(tmpconnectionText));
             }
             finally
             {
