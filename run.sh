@@ -9,8 +9,11 @@ if ! dpkg -s $tmpPackages >/dev/null 2>&1; then
   apt-get update
   DEBIAN_FRONTEND=noninteractive apt-get install -y $tmpPackages
 fi
-tmpCluster=$(pg_lsclusters -h | head -1)
-pg_ctlcluster ${tmpCluster%% *} main start 2>/dev/null || true
+read tmpVersion tmpCluster tmpPort tmpStatus tmpOther < <(pg_lsclusters -h | head -1)
+if [ "${tmpStatus%%,*}" != online ]; then
+  rm -f /var/run/postgresql/.s.PGSQL.$tmpPort.lock # 上次未正常關閉留下的鎖檔,其 PID 可能已被別的程序沿用而擋住啟動
+  pg_ctlcluster $tmpVersion $tmpCluster start
+fi
 sql() { runuser -u postgres -- psql -v ON_ERROR_STOP=1 -Atq "$@"; }
 [ "$(sql -c "SELECT 1 FROM pg_roles WHERE rolname = 'cgss'")" ] || sql -c "CREATE ROLE cgss LOGIN PASSWORD 'cgss'"
 [ "$(sql -c "SELECT 1 FROM pg_database WHERE datname = 'cgss'")" ] || sql -c "CREATE DATABASE cgss OWNER cgss"
