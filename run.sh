@@ -11,7 +11,7 @@ if ! dpkg -s $tmpPackages >/dev/null 2>&1; then
 fi
 read tmpVersion tmpCluster tmpPort tmpStatus tmpOther < <(pg_lsclusters -h | head -1)
 if [ "${tmpStatus%%,*}" != online ]; then
-  rm -f /var/run/postgresql/.s.PGSQL.$tmpPort.lock # 上次未正常關閉留下的鎖檔,其 PID 可能已被別的程序沿用而擋住啟動
+  rm -f /var/run/postgresql/.s.PGSQL.$tmpPort.lock # 上次未正常關閉留下的鎖檔，其 PID 可能已被別的程序沿用而擋住啟動
   pg_ctlcluster $tmpVersion $tmpCluster start
 fi
 sql() { runuser -u postgres -- psql -v ON_ERROR_STOP=1 -Atq "$@"; }
