@@ -209,15 +209,15 @@ namespace CGSSWebTest
         /// </summary>
         /// <param name="tmpSendXMLString"></param>
         /// <param name="tmpRow"></param>
-        /// <param name="tmpDT2"></param>
+        /// <param name="tmpDT_LogDistinct"></param>
         /// <returns></returns>
-        public bool ComparisonData(string tmpSendXMLString, DataRow tmpRow, DataTable tmpDT2)
+        public bool ComparisonData(string tmpSendXMLString, DataRow tmpRow, DataTable tmpDT_LogDistinct)
         {
             bool ISSend = true;
-            if (tmpDT2.Rows.Count > 0)
+            if (tmpDT_LogDistinct.Rows.Count > 0)
             {
                 String strExpr = "CustomID='" + tmpRow["CustomID"].ToString().Replace("'", "''") + "'";
-                DataRow[] foundRows = tmpDT2.Select(strExpr);
+                DataRow[] foundRows = tmpDT_LogDistinct.Select(strExpr);
                 if (foundRows != null && foundRows.Count() > 0)
                 {
                     String tmpUploadXMLString = foundRows[0]["UploadData"].ToString();
@@ -368,11 +368,11 @@ namespace CGSSWebTest
                     drUpdateKey["CustomID"] = tmpCGSSLogDistinct_Row["CustomID"].ToString();
                     drUpdateKey["UploadDateTime"] = tmpCGSSLogDistinct_Row["UploadDateTime"];
 
-                    String tmpConvertString = "{\"Status\":0,\"IsCompleted\":true,\"Failures\":[\"\"]}";
-                    String tmpConvertString2 = "{\"Status\":0,\"IsCompleted\":false,\"Failures\":[\"\"]}";
-                    if (textarray[1].ToString().Equals(tmpConvertString))
+                    String tmpCompletedJST = "{\"Status\":0,\"IsCompleted\":true,\"Failures\":[\"\"]}";
+                    String tmpNotCompletedJST = "{\"Status\":0,\"IsCompleted\":false,\"Failures\":[\"\"]}";
+                    if (textarray[1].ToString().Equals(tmpCompletedJST))
                         drUpdateKey["Status"] = "OK";
-                    else if (textarray[1].ToString().Equals(tmpConvertString2))
+                    else if (textarray[1].ToString().Equals(tmpNotCompletedJST))
                     {
                         //未扣完需要重查
                         drUpdateKey["Status"] = "";
