@@ -115,7 +115,7 @@ namespace CGSSWebTest
                             {
                                 //目標資料設定-依公司設定(xml格式)撈"傳送資料"
                                 String tmpCGSSXMLData = "";
-                                tmpCGSSXMLData = tmpXD.TrunXMLString(lsResponse_TransCGSData).ToString();
+                                tmpCGSSXMLData = tmpXD.TurnXMLString(lsResponse_TransCGSData).ToString();
 
                                 //串log-CustomID與值一致-不回傳token-直接顯示必須錯誤訊息即可==============
                                 if (IsComparisonData)
@@ -347,7 +347,7 @@ namespace CGSSWebTest
                 foreach (DataRow tmpCGSSLogDistinct_Row in tmpDT_GetCGSSLogDistinct.Rows)
                 {
                     //呼叫webclient以透過程式方式傳送 HTTP 要求並從資源接收 HTTP 回應。
-                    String[] textarray = tmpCP.SearImportResult(tmpDT_GetCGSSParameter,
+                    String[] textarray = tmpCP.SearchImportResult(tmpDT_GetCGSSParameter,
                         obj_Response_AccessTokenStatus.AccessToken.ToString(),
                         tmpCGSSLogDistinct_Row["UploadID"].ToString()
                         );

@@ -40,7 +40,7 @@ namespace CGSSDataTransfer.DAT
         /// <summary>
         /// 查詢上傳結果，回傳 { UploadID, 結果(json) }
         /// </summary>
-        public String[] SearImportResult(DataTable tmpDT_CGSSParameter, String tmpToken, String tmpUploadID)
+        public String[] SearchImportResult(DataTable tmpDT_CGSSParameter, String tmpToken, String tmpUploadID)
         {
             return new String[] { tmpUploadID, DoRequest(tmpToken, tmpWC => tmpWC.DownloadString(tmpDT_CGSSParameter.Rows[0]["ServiceUrl"] + "import/" + tmpUploadID)) };
         }

@@ -23,7 +23,7 @@ namespace CGSSDataTransfer.DAT
         /// <summary>
         /// Application轉成傳送的xml字串(相同資料得到相同字串，供比對已上傳資料)
         /// </summary>
-        public String TrunXMLString(List<Application> tmpLSApplication)
+        public String TurnXMLString(List<Application> tmpLSApplication)
         {
             XmlSerializer tmpXS = new XmlSerializer(typeof(List<Application>));
             using (StringWriter tmpSW = new StringWriter())
