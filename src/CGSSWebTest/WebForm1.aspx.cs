@@ -115,7 +115,7 @@ namespace CGSSWebTest
                             {
                                 //目標資料設定-依公司設定(xml格式)撈"傳送資料"
                                 String tmpCGSSXMLData = "";
-                                tmpCGSSXMLData = tmpXD.TurnXMLString(lsResponse_TransCGSData).ToString();
+                                tmpCGSSXMLData = tmpXD.TurnXMLString(lsResponse_TransCGSData);
 
                                 //串log-CustomID與值一致-不回傳token-直接顯示必須錯誤訊息即可==============
                                 if (IsComparisonData)
@@ -370,15 +370,15 @@ namespace CGSSWebTest
 
                     String tmpCompletedJST = "{\"Status\":0,\"IsCompleted\":true,\"Failures\":[\"\"]}";
                     String tmpNotCompletedJST = "{\"Status\":0,\"IsCompleted\":false,\"Failures\":[\"\"]}";
-                    if (textarray[1].ToString().Equals(tmpCompletedJST))
+                    if (textarray[1].Equals(tmpCompletedJST))
                         drUpdateKey["Status"] = "OK";
-                    else if (textarray[1].ToString().Equals(tmpNotCompletedJST))
+                    else if (textarray[1].Equals(tmpNotCompletedJST))
                     {
                         //未扣完需要重查
                         drUpdateKey["Status"] = "";
                     }
                     else
-                        drUpdateKey["Status"] = textarray[1].ToString();
+                        drUpdateKey["Status"] = textarray[1];
 
                     drUpdateKey["StatusSearchDateTime"] = DateTime.Now;
                     dtUpdateKey.Rows.Add(drUpdateKey);
