@@ -86,11 +86,9 @@ namespace CGSSWebTest
                 tmpDT_GetTransCGSData = TRD.GetTransCGSData(tmpconnectionText, tmpYear);
                 DataTable tmpDT_LogDistinct = new DataTable();
                 tmpDT_LogDistinct = TRD.GetCGSSLogDistinct(tmpconnectionText, tmpYear);
-                int i = 0;
                 //處理目標資料設定-公司設定(轉xml-傳送-存log)
                 foreach (DataRow TransCGSData in tmpDT_GetTransCGSData.Rows)
                 {
-                    i++;
                     List<Application> lsResponse_TransCGSData = new List<Application>();//一次只傳送一個公司
                     Application Application = new Application();
                     Application = tmpXD.GetAPEntity(TransCGSData);
@@ -192,7 +190,7 @@ namespace CGSSWebTest
 
                                 scope.Complete();
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
                                 throw;
                             }
@@ -342,7 +340,6 @@ namespace CGSSWebTest
                 //撈機器準則log(成功-To import)
                 tmpDT_GetCGSSLogDistinct = TRD.GetCGSSLogDistinct_Search(tmpconnectionText, tmpYear);
 
-                int i = 0;
                 //搜尋查詢
                 foreach (DataRow tmpCGSSLogDistinct_Row in tmpDT_GetCGSSLogDistinct.Rows)
                 {
